@@ -2,6 +2,12 @@ using System.Collections.Generic;
 
 namespace BriteTia
 {
+    // Spelets basföremål som ett vapen byggs på (ett per typ).
+    internal enum GunBase { Handgun, Shotgun, GrenadeExplosive, GrenadeStun, MineExplosive }
+
+    // Särskilt beteende utöver basen; None för vanliga vapen och sprängämnen.
+    internal enum Special { None, PipeBomb, Flash, Smoke, Molotov, C4, AntiTank, Case, Nuke }
+
     /// <summary>
     /// One weapon entry; only the fields that match its Base are set, and the rest keep their
     /// defaults.

@@ -635,6 +635,14 @@ namespace BriteTia
             }
         }
 
+        [HarmonyPostfix]
+        private static void Postfix(RunManager __instance)
+        {
+            // On the run's first level the starter roll has been handed on: the next fresh lobby rolls again.
+            if (SemiFunc.RunIsLevel() && __instance.levelsCompleted == 0 && StarterRoll.LocalRoll != null)
+                StarterRoll.SetLocalRoll(null);
+        }
+
         internal static void OnShopInitialize()
         {
             if (!moneyPending) return;

@@ -632,3 +632,38 @@ internal static class Shelf
     }
 
 }
+
+/// <summary>
+/// Joins the shelves to the game's shop: the shelves are built before the shop places its own items,
+/// then each group's items for this visit stand on its slots, and the start money is checked.
+/// </summary>
+[HarmonyPatch(typeof(ShopManager), "ShopInitialize")]
+internal static class ShelfShopPatch
+{
+    [HarmonyPrefix]
+    private static void Prefix()
+    {
+        if (SemiFunc.IsMasterClientOrSingleplayer()) Shelf.Build();
+    }
+
+    [HarmonyPostfix]
+    private static void Postfix()
+    {
+        if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
+        for (int group = 0; group < Shelf.Groups.Length; group++)
+        {
+            // Each item as often as the shop may hold it, shuffled: the first ones get the slots.
+            List<Item> picks = GunFactory.Items
+                .Where(i => GunFactory.DefOf[i].Shelf == group && i.itemSecretShopType == GunFactory.ShelfTypeOf(group))
+                .SelectMany(i => Enumerable.Repeat(i, i.maxAmountInShop))
+                .OrderBy(_ => Random.value).ToList();
+            List<Shelf.Slot> slots = Shelf.Groups[group];
+            for (int i = 0; i < slots.Count && i < picks.Count; i++)
+                PunManager.instance.ItemSpawnApply(new PunManager.ItemSpawn
+                {
+                    prefab = picks[i].prefab, position = slots[i].Position, rotation = slots[i].Rotation
+                });
+        }
+        RunStart.OnShopInitialize();
+    }
+}
