@@ -12,7 +12,8 @@ namespace BriteTia
         private static ScreenOverlay inst;
         private Image image;
         private float target = -1f;   // stadigvarande nivå när blixten inte är igång
-        private float hold, fade, peak, holdEnd;
+        // fade starts above zero, so a Clear before any flash leaves alpha 0, not 0 × infinity (NaN).
+        private float hold, fade = 1f, peak, holdEnd;
 
         /// <summary>
         /// Created on first use and kept across scene loads; every call shares this one instance.

@@ -46,6 +46,12 @@ public class LevelGenerator : MonoBehaviour
             PlayerAvatar.instance.transform.SetPositionAndRotation(
                 start != null ? start.transform.position : Vector3.zero,
                 start != null ? start.transform.rotation : Quaternion.identity);
+        // A player who died at the last stop stands up again at this one's start.
+        if (PlayerAvatar.instance != null && PlayerAvatar.instance.isDisabled)
+        {
+            PlayerAvatar.instance.isDisabled = false;
+            PlayerAvatar.instance.playerHealth.health = 100;
+        }
         Physics.SyncTransforms();
 
         if (SemiFunc.RunIsLevel())
