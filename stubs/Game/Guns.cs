@@ -82,13 +82,17 @@ public class ItemGun : MonoBehaviour
                 StateSet(State.Cooldown);
                 break;
             case State.Cooldown:
-                if (stateTimer >= shootCooldown) StateSet(State.Idle);
+                // Counted from the shot itself, so shots can come shootCooldown apart.
+                if (CooledDown) StateSet(State.Idle);
                 break;
             case State.OutOfAmmo:
                 if (stateTimer >= 0.5f) StateSet(State.Idle);
                 break;
         }
     }
+
+    // A millisecond's grace, so float time never costs a whole frame.
+    bool CooledDown => Time.time - lastShot >= shootCooldown - 0.001f;
 
     void StateSet(State state)
     {
@@ -101,7 +105,7 @@ public class ItemGun : MonoBehaviour
     public bool Shoot()
     {
         if (battery != null && battery.batteryLife <= 0f) return false;
-        if (Time.time - lastShot < shootCooldown) return false;
+        if (!CooledDown) return false;
         lastShot = Time.time;
         if (battery != null)
         {
