@@ -89,6 +89,7 @@ internal static class Shelf
                     Plugin.Log.LogInfo($"  ställ '{child.name}' pos={child.position:F2} "
                         + $"rot={child.eulerAngles:F0} storlek={WorldBounds(child).size:F2}");
                 if (!n.Contains("shelf")) continue;
+                if (usedShelves.Contains(child)) continue;   // the group before's shelf, sign and all
                 if (n.Contains("upgrade") || n.Contains("reroll")) continue;
                 // Stands that hold an upgrade stand are skipped, whatever their name.
                 if (child.GetComponentInChildren<UpgradeStand>(true) != null) continue;

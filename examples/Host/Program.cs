@@ -45,7 +45,8 @@ public static class Game
         string said = "";
         switch (args[0])
         {
-            case "lobby": rm.ChangeLevel(false, false, RunManager.ChangeLevelType.LobbyMenu); Engine.Step(); break;
+            // Two frames: the page starts, then what it added starts.
+            case "lobby": rm.ChangeLevel(false, false, RunManager.ChangeLevelType.LobbyMenu); Engine.Step(); Engine.Step(); break;
             case "start": rm.ChangeLevel(false, false, RunManager.ChangeLevelType.RunLevel); Engine.Step(); break;
             case "next": rm.ChangeLevel(true, false); Engine.Step(); break;
             case "roll": said = Roll(); break;
@@ -142,6 +143,12 @@ public static class Game
         }
         foreach (var t in Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.name == "ObriDor Flare"))
             sb.AppendLine($"flare at {t.position:F2}");
+        foreach (var t in Object.FindObjectsByType<RectTransform>(FindObjectsSortMode.None).Where(t => t.name is "ObriDor Starter Roll" or "ObriDor Case Overlay"))
+            sb.AppendLine($"{t.name}: label \"{t.GetComponentsInChildren<TMPro.TMP_Text>().FirstOrDefault(x => x.name == "Label")?.text}\"");
+        foreach (var t in Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.name == "ObriDor Case Roll"))
+            sb.AppendLine($"case reel at {t.position:F2}");
+        if (StatsManager.instance.itemsPurchased.Count > 0)
+            sb.AppendLine("purchased: " + string.Join(", ", StatsManager.instance.itemsPurchased.Select(p => $"{p.Key} x{p.Value}")));
         sb.AppendLine($"player: health {player.playerHealth.health}{(player.isDisabled ? ", dead" : "")}, inventory {player.inventory.Count}");
         foreach (var e in Object.FindObjectsByType<EnemyParent>(FindObjectsSortMode.None))
         {
