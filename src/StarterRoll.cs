@@ -38,9 +38,6 @@ namespace BriteTia
         // Chance of each tier, one per colour; each rarer than the one before, golden the rarest.
         internal static readonly float[] Weights = { 0.45f, 0.27f, 0.15f, 0.08f, 0.04f, 0.01f };
 
-        private static List<Item>[] tiers;
-        private static int tiersFor = -1;
-
         internal static Prize LocalRoll { get; private set; }
 
         // Våra vapen, spelets vapen och de gyllene kopiorna.
@@ -73,11 +70,7 @@ namespace BriteTia
 
         private static List<Item>[] Tiers()
         {
-            // Pick runs for every visible cell each frame, so the split is kept until the candidates change.
-            int count = GunFactory.Items.Count + GunFactory.VanillaWeapons.Count + Golden.VariantOf.Count;
-            if (tiers != null && tiersFor == count) return tiers;
-            tiersFor = count;
-            tiers = new List<Item>[TierColors.Length];
+            var tiers = new List<Item>[TierColors.Length];
             for (int t = 0; t < tiers.Length; t++) tiers[t] = new List<Item>();
             int plainTiers = tiers.Length - 1;
             // Price rank among the plain candidates, split evenly over the plain tiers (the sort is stable).
