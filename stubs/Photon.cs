@@ -90,7 +90,6 @@ namespace Photon.Pun
     {
         private static int lastViewID = 1000;
         public int ViewID { get; set; }
-        public bool IsMine { get; set; } = true;   // setter is stub-only
 
         // Every view that comes alive (also an instantiated copy) gets a fresh id above 1000.
         private void Awake() => ViewID = ++lastViewID;

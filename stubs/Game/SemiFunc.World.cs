@@ -5,8 +5,6 @@ public static partial class SemiFunc
 {
     public static bool RunIsShop() => RunManager.instance != null && RunManager.instance.levelCurrent == RunManager.instance.levelShop;
 
-    public static bool RunIsLobbyMenu() => RunManager.instance != null && RunManager.instance.levelCurrent == RunManager.instance.levelLobbyMenu;
-
     public static bool RunIsLevel()
     {
         var rm = RunManager.instance;

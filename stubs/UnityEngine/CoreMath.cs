@@ -87,16 +87,6 @@ namespace UnityEngine
         public string ToString(string format, IFormatProvider p) => Fmt.F(p, format, x, y, z);
     }
 
-    public struct Vector4 : IFormattable
-    {
-        public float x, y, z, w;
-        public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-        public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
-        public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
-        public override string ToString() => ToString(null, null);
-        public string ToString(string format, IFormatProvider p) => Fmt.F(p, format, x, y, z, w);
-    }
-
     public struct Quaternion : IEquatable<Quaternion>, IFormattable
     {
         public float x, y, z, w;
@@ -227,23 +217,6 @@ namespace UnityEngine
             }
             var c = Vector3.Cross(a, b);
             return new Quaternion(c.x, c.y, c.z, 1f + d).normalized;
-        }
-
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            a = a.normalized; b = b.normalized;
-            float d = Dot(a, b);
-            if (d < 0f) { b = new Quaternion(-b.x, -b.y, -b.z, -b.w); d = -d; }
-            float wa, wb;
-            if (d > 0.9995f) { wa = 1f - t; wb = t; }
-            else
-            {
-                float th = MathF.Acos(d), s = MathF.Sin(th);
-                wa = MathF.Sin((1f - t) * th) / s;
-                wb = MathF.Sin(t * th) / s;
-            }
-            return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb).normalized;
         }
 
         public bool Equals(Quaternion o) => x == o.x && y == o.y && z == o.z && w == o.w;

@@ -250,7 +250,6 @@ namespace UnityEngine
                 if (go != null && !destroyed) Engine.UpdateState(this, go.activeInHierarchy);
             }
         }
-        public bool isActiveAndEnabled => on && go != null && go.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -258,7 +257,6 @@ namespace UnityEngine
         internal bool awoken, started, live;
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopAllCoroutines() => Engine.StopCoroutines(this);
     }
 
     // Copies objects the engine's way: a whole hierarchy, references inside it remapped into the copy.

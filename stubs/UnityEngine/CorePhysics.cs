@@ -197,12 +197,9 @@ namespace UnityEngine
     {
         public float mass = 1f;
         public bool isKinematic;
-        public bool useGravity = true;
         public Vector3 velocity;
-        public Vector3 angularVelocity;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 p) => transform.position = p;
         public void AddForce(Vector3 force)
         {
             if (!isKinematic) velocity += force * (Time.fixedDeltaTime / Mathf.Max(mass, 1e-7f));

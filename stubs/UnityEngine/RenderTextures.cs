@@ -7,14 +7,12 @@ namespace UnityEngine
 {
     public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear, Trilinear }
 
     public class Texture : Object
     {
         public int width { get; internal set; }
         public int height { get; internal set; }
         public TextureWrapMode wrapMode { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
 
     public class Texture2D : Texture
@@ -46,21 +44,12 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color color) => Pixels()[Index(x, y)] = color;
-        public Color GetPixel(int x, int y) => Pixels()[Index(x, y)];
 
         public void SetPixels32(Color32[] colors)
         {
             var p = Pixels();
             if (colors.Length != p.Length) throw new UnityException("SetPixels32 called with invalid number of pixels in the array");
             for (int i = 0; i < p.Length; i++) p[i] = colors[i];
-        }
-
-        public Color32[] GetPixels32()
-        {
-            var p = Pixels();
-            var res = new Color32[p.Length];
-            for (int i = 0; i < p.Length; i++) res[i] = p[i];
-            return res;
         }
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
