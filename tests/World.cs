@@ -41,8 +41,7 @@ internal static class World
     /// <summary>The run ends and the lobby of a fresh run opens.</summary>
     internal static void FreshLobby()
     {
-        RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.MainMenu);
-        Run("lobby", "wait 0.1");
+        Run("menu", "lobby", "wait 0.1");
     }
 
     /// <summary>Takes the level's own enemies away, so a test meets only its own.</summary>

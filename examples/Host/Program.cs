@@ -49,6 +49,7 @@ public static class Game
             case "lobby": rm.ChangeLevel(false, false, RunManager.ChangeLevelType.LobbyMenu); Engine.Step(); Engine.Step(); break;
             case "start": rm.ChangeLevel(false, false, RunManager.ChangeLevelType.RunLevel); Engine.Step(); break;
             case "next": rm.ChangeLevel(true, false); Engine.Step(); break;
+            case "menu": rm.ChangeLevel(false, true); Engine.Step(); break;
             case "roll": said = Roll(); break;
             case "spawn":
             {
