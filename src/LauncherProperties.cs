@@ -1,3 +1,4 @@
+using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -152,7 +153,7 @@ internal class Flare : MonoBehaviour
         velocity += Vector3.down * Gravity * dt;
         var now = transform.position;
         var delta = velocity * dt;
-        foreach (var hit in Physics.RaycastAll(now, delta.normalized, delta.magnitude, mask, QueryTriggerInteraction.Ignore))
+        foreach (var hit in Physics.RaycastAll(now, delta.normalized, delta.magnitude, mask, QueryTriggerInteraction.Ignore).OrderBy(h => h.distance))
         {
             // Skips the launcher and the shooter so the flare does not land on them at the muzzle.
             if (ignore != null && hit.collider.transform.IsChildOf(ignore))

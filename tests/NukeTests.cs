@@ -149,6 +149,8 @@ public class NukeTests
     [Fact]
     public void CountdownShowsMinutesAndSecondsBlinksFasterUnderTenAndABombDestroyedBeforeZeroClearsTheScreen()
     {
+        // The overlay as a new game has it: no flash made yet.
+        foreach (var o in Object.FindObjectsByType<ScreenOverlay>(FindObjectsSortMode.None)) Object.DestroyImmediate(o.gameObject);
         World.ToLevel();
         World.Run("spawn Nuclear Bomb", "grab Nuclear Bomb", "wait 0.1");
         var grenade = World.Held<ItemGrenade>();
