@@ -33,8 +33,8 @@ internal static class Explosives
             var grenade = go.GetComponent<ItemGrenade>();
             if (grenade != null) Object.DestroyImmediate(grenade);
             go.AddComponent<CaseBehaviour>();
-            var rb2 = go.GetComponent<Rigidbody>();
-            if (rb2 != null) rb2.mass = Mathf.Max(rb2.mass, 1.5f);
+            var rb = go.GetComponent<Rigidbody>();
+            if (rb != null) rb.mass = Mathf.Max(rb.mass, 1.5f);
             return;
         }
         var ig = go.GetComponent<ItemGrenade>();

@@ -178,12 +178,12 @@ internal static class GunFactory
         var stats = "";
         if (g != null)
         {
-            var att = go.GetComponent<ItemBattery>();
+            var battery = go.GetComponent<ItemBattery>();
             // A full-bar drain gives bars per charge divided by bars per shot, defaulting to 6
             // bars without an ItemBattery. Otherwise the shot count is 100/drain, so a drain of
             // 12.5 gives 8.0.
             float shots = g.batteryDrainFullBar
-                ? (float)(att != null ? att.batteryBars : 6) / Mathf.Max(1, g.batteryDrainFullBars)
+                ? (float)(battery != null ? battery.batteryBars : 6) / Mathf.Max(1, g.batteryDrainFullBars)
                 : 100f / Mathf.Max(0.01f, g.batteryDrain);
             var hurt = g.bulletPrefab != null ? g.bulletPrefab.GetComponentInChildren<HurtCollider>(true) : null;
             stats = $", {shots:F1} skott/laddning, kulor/skott {g.numberOfBullets}, "
@@ -314,8 +314,8 @@ internal static class GunFactory
     private static void ApplyModel(GameObject go, ItemGun? gun, GunDef def)
     {
         var root = go.transform;
-        var att = go.GetComponent<ItemBattery>();
-        var batteryRoot = att != null ? att.batteryTransform : null;
+        var battery = go.GetComponent<ItemBattery>();
+        var batteryRoot = battery != null ? battery.batteryTransform : null;
 
         Material baseMat = null;
         Bounds baseBounds = default;

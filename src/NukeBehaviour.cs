@@ -21,10 +21,10 @@ internal class NukeBehaviour : MonoBehaviour
     private void Start()
     {
         grenade = GetComponent<ItemGrenade>();
-        var gizmo = new GameObject("Nuke Alarm");
-        gizmo.transform.SetParent(transform, false);
-        gizmo.transform.localPosition = Vector3.up * 0.6f;
-        alarm = gizmo.AddComponent<Light>();
+        var alarmGo = new GameObject("Nuke Alarm");
+        alarmGo.transform.SetParent(transform, false);
+        alarmGo.transform.localPosition = Vector3.up * 0.6f;
+        alarm = alarmGo.AddComponent<Light>();
         alarm.type = LightType.Point;
         alarm.color = Color.red;
         alarm.range = 14f;

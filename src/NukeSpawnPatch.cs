@@ -22,8 +22,8 @@ internal static class NukeSpawnPatch
         if (entry == null) return;
         var volumes = UnityEngine.Object.FindObjectsByType<ValuableVolume>(FindObjectsSortMode.None).ToList();
         // Prefers Big or larger volumes and falls back to all volumes if there are none.
-        var pickup = volumes.Where(v => v.VolumeType >= global::ValuableVolume.Type.Big).ToList();
-        var volumeList = pickup.Count > 0 ? pickup : volumes;
+        var big = volumes.Where(v => v.VolumeType >= global::ValuableVolume.Type.Big).ToList();
+        var volumeList = big.Count > 0 ? big : volumes;
         if (volumes.Count == 0)
         {
             Plugin.Log.LogWarning("Atombomb: inga platser på nivån.");

@@ -20,7 +20,7 @@ public class Plugin : BaseUnityPlugin
     internal static ConfigEntry<bool> ShopFirst;
     internal static ConfigEntry<int> StartMoneyPerPlayer;
     internal static ConfigEntry<bool> ShelfEnabled;
-    internal static ConfigEntry<int> ShelfMaxGuns;
+    internal static ConfigEntry<int> ShelfMaxItems;
     internal static ConfigEntry<bool> DebugShelf;
     internal static ConfigEntry<bool> NukeEnabled;
     internal static ConfigEntry<float> NukeChance;
@@ -37,7 +37,7 @@ public class Plugin : BaseUnityPlugin
             "Startpengar i K per spelare när en ny run börjar (0 = spelets standard).");
         ShelfEnabled = Config.Bind("Shop", "ObriDorShelf", true,
             "ObriDor-vapnen säljs på en egen hylla. Avstängd: vapnen blandas in bland vanliga shop-items.");
-        ShelfMaxGuns = Config.Bind("Shop", "ShelfMaxItems", 6,
+        ShelfMaxItems = Config.Bind("Shop", "ShelfMaxItems", 6,
             "Max antal items per ObriDor-hylla och shopbesök.");
         StarterGun = Config.Bind("Run Start", "StarterGun", true,
             "Varje spelare slumpar ett startvapen i lobbyn (en gång). Vapnet ligger i lastbilen efter första shoppen.");

@@ -447,26 +447,26 @@ namespace BriteTia
             if (texUp == null || texDown == null || RollFrame.FrameTexture == null) return;
 
             // Full-screen root, sorted just under the cursor
-            float W = hud.rect.width, Hh = hud.rect.height;
+            float W = hud.rect.width, H = hud.rect.height;
             RectTransform r = RollFrame.NewRect("ObriDor Starter Roll", hud);
             r.anchorMax = r.anchorMin = r.pivot = Vector2.zero;
             r.anchoredPosition = Vector2.zero;
-            r.sizeDelta = new Vector2(W, Hh);
+            r.sizeDelta = new Vector2(W, H);
             RollFrame.PlaceBelowCursor(r);
             root = r;
             // Frame is 40% of the screen width, on the right side; the button sits below it
             float fw = W * 0.4f;
             float fh = fw * RollFrame.FrameTexture.height / RollFrame.FrameTexture.width;
             // The frame's bottom edge sits at 42% of the screen height.
-            frame = RollFrame.Create(root, new Vector2(W * 0.735f, Hh * 0.42f + fh * 0.5f), fw,
-                                     Hh * 0.035f, Hh * 0.045f, page);
+            frame = RollFrame.Create(root, new Vector2(W * 0.735f, H * 0.42f + fh * 0.5f), fw,
+                                     H * 0.035f, H * 0.045f, page);
 
-            float bh = Hh * 0.32f;
+            float bh = H * 0.32f;
             float bw = bh * texUp.width / texUp.height;
             button = RollFrame.NewRect("Button", root);
-            // With Hh = 1080, the button spans about 32 to 378 px. The label centred 37.8 px below
+            // With H = 1080, the button spans about 32 to 378 px. The label centred 37.8 px below
             // the frame bottom (453.6) spans about 382 to 450 px, so it sits between the two.
-            RollFrame.Place(button, new Vector2(W * 0.735f, Hh * 0.03f + bh * 0.5f), new Vector2(bw, bh));
+            RollFrame.Place(button, new Vector2(W * 0.735f, H * 0.03f + bh * 0.5f), new Vector2(bw, bh));
             buttonImg = button.gameObject.AddComponent<RawImage>();
             buttonImg.texture = texUp;
             buttonImg.raycastTarget = false;
@@ -480,7 +480,7 @@ namespace BriteTia
                 frame.ShowResult(earned);
             }
 
-            Plugin.Log.LogInfo(string.Format("Startvapen-UI skapad ({0:F0}x{1:F0}).", W, Hh));
+            Plugin.Log.LogInfo(string.Format("Startvapen-UI skapad ({0:F0}x{1:F0}).", W, H));
         }
 
         private void OnDestroy() { if (root != null) Destroy(root.gameObject); }
@@ -555,11 +555,11 @@ namespace BriteTia
             RectTransform hud = HUDCanvas.instance != null ? HUDCanvas.instance.rect : null;
             if (hud == null || RollFrame.FrameTexture == null) return;
 
-            float W = hud.rect.width, Hh = hud.rect.height;
+            float W = hud.rect.width, H = hud.rect.height;
             RectTransform r = RollFrame.NewRect("ObriDor Case Overlay", hud);
             r.anchorMin = r.anchorMax = r.pivot = Vector2.zero;
             r.anchoredPosition = Vector2.zero;
-            r.sizeDelta = new Vector2(W, Hh);
+            r.sizeDelta = new Vector2(W, H);
             RollFrame.PlaceBelowCursor(r);
 
             var ov = r.gameObject.AddComponent<CaseOverlay>();
@@ -570,8 +570,8 @@ namespace BriteTia
             ov.group.interactable = false;
 
             // Wide banner in the upper half of the screen
-            RollFrame f = RollFrame.Create(r, new Vector2(W * 0.5f, Hh * 0.62f), W * 0.5f,
-                                           Hh * 0.04f, Hh * 0.05f, null);
+            RollFrame f = RollFrame.Create(r, new Vector2(W * 0.5f, H * 0.62f), W * 0.5f,
+                                           H * 0.04f, H * 0.05f, null);
             if (f == null) { Destroy(r.gameObject); return; }
             // The result stays visible for 2.5 s after the spin finishes.
             f.OnDone = () => ov.closeAt = Time.time + 2.5f;

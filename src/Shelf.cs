@@ -150,9 +150,9 @@ internal static class Shelf
         Bounds l = LocalBounds(shelf);
         bool alongX = l.size.x >= l.size.z;
         float len = alongX ? l.size.x : l.size.z;
-        // One weapon per 0.5 m of length, at least 1, at most ShelfMaxGuns. For example, a 2.3 m
+        // One weapon per 0.5 m of length, at least 1, at most ShelfMaxItems. For example, a 2.3 m
         // shelf gives floor(4.6) = 4.
-        int rows = Mathf.Clamp(Mathf.FloorToInt(len / 0.5f), 1, Plugin.ShelfMaxGuns.Value);
+        int rows = Mathf.Clamp(Mathf.FloorToInt(len / 0.5f), 1, Plugin.ShelfMaxItems.Value);
         Vector3 lenDir = alongX ? Vector3.right : Vector3.forward;
         Vector3 depthDir = alongX ? Vector3.forward : Vector3.right;
         Vector3 worldLenDir = shelf.TransformDirection(lenDir).normalized;

@@ -89,7 +89,7 @@ public class ShopTests
         for (int group = 0; group < 2; group++)
         {
             var on = Ours().Where(a => Shelf.Groups[group].Any(s => (s.Position - a.transform.position).sqrMagnitude < 1e-4f)).ToList();
-            Assert.Equal(Plugin.ShelfMaxGuns.Value, on.Count);
+            Assert.Equal(Plugin.ShelfMaxItems.Value, on.Count);
             Assert.All(on, a => Assert.Equal(group, GunFactory.DefOf[a.item].Shelf));
             Assert.All(on.GroupBy(a => a.item), g => Assert.True(g.Count() <= g.Key.maxAmountInShop));
         }
@@ -135,7 +135,7 @@ public class ShopTests
             // The 3 m shelf has room for six, one a 0.5 m, spread over 92 % of its length.
             foreach (var (max, count) in new[] { (8, 6), (4, 4) })
             {
-                Plugin.ShelfMaxGuns.Value = max;
+                Plugin.ShelfMaxItems.Value = max;
                 World.FreshLobby();
                 World.Run("start");
                 for (int group = 0; group < 2; group++)
@@ -151,7 +151,7 @@ public class ShopTests
                 }
             }
         }
-        finally { Plugin.ShelfMaxGuns.Value = 6; }
+        finally { Plugin.ShelfMaxItems.Value = 6; }
     }
 
     [Fact]
