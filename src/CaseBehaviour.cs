@@ -171,7 +171,7 @@ namespace BriteTia
         {
             // The wait is a 4.6 s roll plus a 1.1 s golden reveal plus 0.4 s: 5.0 s, or 6.1 s for
             // a golden prize. It must stay in step with CaseWorldRoll.
-            yield return new WaitForSeconds(4.6f + (rolled.Golden ? 1.1f : 0f) + 0.4f);
+            yield return new WaitForSeconds(RollFrame.SpinSeconds + (rolled.Golden ? RollFrame.RevealSeconds : 0f) + 0.4f);
             var spawn = new PunManager.ItemSpawn
             {
                 prefab = rolled.Item.prefab,

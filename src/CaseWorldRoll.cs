@@ -124,9 +124,9 @@ namespace BriteTia
             // This is a quartic ease-out over 4.6 s. At t = 0.5, f = 33 × (1 − 0.0625) ≈ 30.9, so
             // most of the strip passes early. The 4.6 s here and the 1.1 s below match the wait in
             // HostFinish.
-            float t = Mathf.Clamp01((Time.time - start) / 4.6f);
-            float f = (float)Target * (1f - Mathf.Pow(1f - t, 4f));
-            float gFade = prize.Golden ? Mathf.Clamp01((Time.time - start - 4.6f) / 1.1f) : 1f;
+            float t = Mathf.Clamp01((Time.time - start) / RollFrame.SpinSeconds);
+            float f = Target * (1f - Mathf.Pow(1f - t, 4f));
+            float gFade = prize.Golden ? Mathf.Clamp01((Time.time - start - RollFrame.SpinSeconds) / RollFrame.RevealSeconds) : 1f;
             bool stopped = t >= 1f;
             // A golden prize is revealed once gFade reaches 0.45, about 0.5 s after the reel
             // stops.

@@ -380,16 +380,13 @@ internal static class GunFactory
         // matches MuzzlePoint, which samples the lowest-z band.
         model.transform.localRotation = hadGun ? Quaternion.LookRotation(-muzzleDir, up) : Quaternion.identity;
         model.transform.localScale = Vector3.one * scale;
-        var rotation = model.transform.localRotation;
-        var rotatedCenter = rotation * (mesh.bounds.center * scale);
+        var rotatedCenter = model.transform.localRotation * (mesh.bounds.center * scale);
         // This puts the scaled, rotated mesh centre on the hidden base model's centre.
         model.transform.localPosition = baseBounds.center - rotatedCenter;
 
         var volume = go.GetComponentInChildren<ItemVolume>(true);
-        var poses = PoseOf;
-        var key = def.Key;
         // Entries are keyed by def.Key, so a later def with the same key overwrites the pose.
-        poses[key] = new GunPose
+        PoseOf[def.Key] = new GunPose
         {
             Center = baseBounds.center,
             Frame = hadGun ? Quaternion.LookRotation(muzzleDir, up) : Quaternion.identity,
@@ -397,10 +394,8 @@ internal static class GunFactory
             HalfHeight = (hadGun ? mesh.bounds.extents.x : mesh.bounds.extents.y) * scale + 0.02f,
         };
 
-        var meshObj = model.AddComponent<MeshFilter>();
-        meshObj.sharedMesh = mesh;
-        var modelRenderer = model.AddComponent<MeshRenderer>();
-        modelRenderer.sharedMaterial = MakeMaterial(baseMat, key);
+        model.AddComponent<MeshFilter>().sharedMesh = mesh;
+        model.AddComponent<MeshRenderer>().sharedMaterial = MakeMaterial(baseMat, def.Key);
 
         if (def.ExtraParts != null)
             foreach (var part in def.ExtraParts)
@@ -408,10 +403,8 @@ internal static class GunFactory
                 var extra = new GameObject("ObriDor Part " + part);
                 extra.transform.SetParent(model.transform, false);
                 extra.layer = model.layer;
-                var extraF = extra.AddComponent<MeshFilter>();
-                extraF.sharedMesh = LoadMesh(part, out _);
-                var extraR = extra.AddComponent<MeshRenderer>();
-                extraR.sharedMaterial = MakeMaterial(baseMat, part);
+                extra.AddComponent<MeshFilter>().sharedMesh = LoadMesh(part, out _);
+                extra.AddComponent<MeshRenderer>().sharedMaterial = MakeMaterial(baseMat, part);
             }
         if (hadGun && gun.gunMuzzle != null)
         {

@@ -17,7 +17,7 @@ internal static class GunSounds
     internal static void Apply(ItemGun gun, string key)
     {
         if (gun == null || gun.soundShoot == null) return;
-        var clips = new List<AudioClip> { };
+        var clips = new List<AudioClip>();
         foreach (var letter in new[] { "a", "b" })
         {
             var clip = Load("sfx_" + key + "_" + letter + ".wav");

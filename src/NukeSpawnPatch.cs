@@ -22,7 +22,7 @@ internal static class NukeSpawnPatch
         if (entry == null) return;
         var volumes = UnityEngine.Object.FindObjectsByType<ValuableVolume>(FindObjectsSortMode.None).ToList();
         // Prefers Big or larger volumes and falls back to all volumes if there are none.
-        var big = volumes.Where(v => v.VolumeType >= global::ValuableVolume.Type.Big).ToList();
+        var big = volumes.Where(v => v.VolumeType >= ValuableVolume.Type.Big).ToList();
         var volumeList = big.Count > 0 ? big : volumes;
         if (volumes.Count == 0)
         {
